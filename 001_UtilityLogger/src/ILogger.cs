@@ -1,0 +1,10 @@
+namespace UtilityLogger
+{
+    /// <summary>
+    /// The backend seam Logger writes every entry through.
+    /// </summary>
+    interface ILogger
+    {        
+        void Log(LogEntry entry);
+    }
+}
