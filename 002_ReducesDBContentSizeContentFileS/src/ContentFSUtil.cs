@@ -1,9 +1,9 @@
 using ReducesDBContentSize.ContentFileSystem;
-using RestServicesCaller.model;
+using UtilityCommon;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using SynchronizerLog;
+using UtilityLogger;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;

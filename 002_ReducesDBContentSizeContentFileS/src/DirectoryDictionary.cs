@@ -21,6 +21,12 @@ namespace ReducesDBContentSize.ContentFileSystem
         }
     }
 
+    public class CompanyDirectory
+    {
+        public FolderDictionary documentFolder;
+        public FolderDictionary otherFolder;
+    }
+
     public class FolderDictionary
     {
         public ConcurrentDictionary<string, int> manager;
