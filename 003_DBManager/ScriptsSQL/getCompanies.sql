@@ -1,0 +1,1 @@
+SELECT GuidCompany, RFC FROM [companies].dbo.Company

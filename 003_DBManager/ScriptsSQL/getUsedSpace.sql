@@ -1,0 +1,2 @@
+USE [DBNAME]
+EXEC sp_spaceused
