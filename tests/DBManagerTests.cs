@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using DBManager;
 using UtilityCommon.Entities;
@@ -35,12 +33,7 @@ namespace Tests
         [Fact]
         public async Task AServerThatDoesNotAnswerGivesNoCompanies()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            Assert.Empty(await ManagerOf("localhost," + port).getAllCompaniesAsync());
+            Assert.Empty(await ManagerOf("localhost," + StandIn.FreePort()).getAllCompaniesAsync());
         }
 
         [Fact]

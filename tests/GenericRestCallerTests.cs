@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using RestServicesCaller;
@@ -12,15 +11,6 @@ namespace Tests
 {
     public class GenericRestCallerTests
     {
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         // Answers one request with the given body and hands back what it received.
         static async Task<string> Serve(HttpListener listener, string answer)
         {
@@ -40,7 +30,7 @@ namespace Tests
         [Fact]
         public async Task SendsHeadersBodiesQueriesAndFiles()
         {
-            string url = "http://localhost:" + FreePort() + "/";
+            string url = "http://localhost:" + StandIn.FreePort() + "/";
             var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
@@ -75,7 +65,7 @@ namespace Tests
         [Fact]
         public void ARefusedConnectionComesBackAsAnError()
         {
-            var response = new GenericRestCaller("http://localhost:" + FreePort() + "/")
+            var response = new GenericRestCaller("http://localhost:" + StandIn.FreePort() + "/")
                 .genericHttpPut("items", new Dictionary<string, string>(), new { name = "a" });
 
             Assert.Equal("0", response.HttpStatusCode);

@@ -1,6 +1,8 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using SqlServerStub;
 
 namespace Tests
@@ -15,6 +17,18 @@ namespace Tests
             var server = new TdsServer(port, Path.Combine(Path.GetTempPath(), "sqlserver-standin-" + Guid.NewGuid()));
             server.Start();
             return "localhost," + server.Port;
+        }
+
+        /// <summary>
+        /// A port that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static string ConnectionString(string server, string database = "master")

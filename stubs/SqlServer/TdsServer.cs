@@ -122,9 +122,6 @@ namespace SqlServerStub
                         case 0x03:
                             Rpc(message, tokens);
                             break;
-                        case 0x06: // attention: every request has already been answered
-                            tokens.Done(0xFD, 0x20, 0, 0);
-                            break;
                         default:
                             return;
                     }
