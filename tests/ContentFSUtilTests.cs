@@ -28,6 +28,8 @@ namespace Tests
             Assert.Equal("B", documents.writeContent(company, "doc2", Content("<two/>"), out _));
 
             Assert.Equal("<one/>", Read(documents.getContentFile(company, "doc1.xml", "A")));
+            File.SetAttributes(Path.Combine("contents", company + "_SQL", "DOC_" + company, "B", "doc2.xml"), FileAttributes.ReadOnly);
+            Assert.Equal("<two/>", Read(documents.getContentFile(company, "doc2.xml", "B")));
             Assert.Equal("<two/>", Read(documents.getContentFile(company, "doc2")));
             Assert.Null(documents.getContentFile(company, "doc3"));
 

@@ -72,8 +72,7 @@ namespace ReducesDBContentSize.ContentFileSystem
 
         /// <summary>
         /// Returns the chosen letter and sets auxPath to the file name, or returns null with
-        /// auxPath "" on failure. The caller's stream is disposed once the write is attempted, but
-        /// not when the folder cannot be created.
+        /// auxPath "" on failure. The caller's stream is disposed on every path.
         /// </summary>
         public string writeContent(string guidCompany, string guidDoc, Stream fileStream, out string auxPath)
         {
@@ -91,6 +90,7 @@ namespace ReducesDBContentSize.ContentFileSystem
                 }
                 catch (Exception e)
                 {
+                    fileStream?.Dispose();
                     auxPath = "";
                     return null;
                 }
@@ -181,9 +181,8 @@ namespace ReducesDBContentSize.ContentFileSystem
 
             try
             {
-                // FileMode.Open without an access argument asks for read-write access. The caller
-                // owns the returned stream.
-                return new FileStream(fullPath, FileMode.Open);
+                // Opened for reading only. The caller owns the returned stream.
+                return new FileStream(fullPath, FileMode.Open, FileAccess.Read);
             }
             catch (Exception)
             {
@@ -209,7 +208,7 @@ namespace ReducesDBContentSize.ContentFileSystem
             {
                 try
                 {
-                    return new FileStream(result.ToString(), FileMode.Open);
+                    return new FileStream(result.ToString(), FileMode.Open, FileAccess.Read);
                 }
                 catch (Exception)
                 {
