@@ -83,6 +83,8 @@ namespace Tests
             string master = StandIn.ConnectionString(server);
 
             Assert.Equal(2, await SqlExecuter.Instance.execQueryTextAsync("UPDATE [companies].dbo.Company SET RFC = 'CCC030303CCC'", master));
+            await SqlExecuter.Instance.execQueryTextWithResultAsync("INSERT INTO [companies].dbo.Company (GuidCompany, RFC) VALUES ('g3', 'DDD030303DDD')", master);
+            Assert.Equal(3, await SqlExecuter.Instance.execQueryTextAsync("UPDATE [companies].dbo.Company SET RFC = 'CCC030303CCC'", master));
 
             DataTable table = await SqlExecuter.Instance.executeStoredProcWithResult("sp_executesql", new List<IDataParameter>
             {

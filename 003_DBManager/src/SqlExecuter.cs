@@ -45,7 +45,6 @@ namespace DBManager
                     cmd.CommandText = queryText;
                     // A timeout of 0 means the command waits without limit.
                     cmd.CommandTimeout = 0;
-                    await cmd.ExecuteNonQueryAsync();
                     using (IDataReader dr = await cmd.ExecuteReaderAsync())
                     {
                         table.Load(dr);
