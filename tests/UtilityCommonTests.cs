@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
+using UtilityCommon;
 using UtilityCommon.Util;
 using Xunit;
 
@@ -36,6 +37,15 @@ namespace Tests
             string company = Guid.NewGuid().ToString();
             FileUtil.saveJSON(company, json, "doc1");
             Assert.Equal(json, FileUtil.getContentFile(company, "doc1", true));
+        }
+
+        [Fact]
+        public void AFilteredDocumentsResponseKeepsItsMetadata()
+        {
+            string json = "{\"numDocuments\":1,\"metadata\":[{\"guidDocument\":\"d1\",\"uuid\":\"u1\",\"status\":\"s1\",\"associations\":[{\"guidRel\":\"r1\","
+                + "\"guidPer\":\"p1\",\"appType_exp\":\"a1\",\"type_exp\":\"t1\",\"comment_exp\":\"c1\",\"timestamp_exp\":\"2024-01-02T15:04:05\"}]}]}";
+
+            Assert.Equal(json, JsonUtil.serializeObject(JsonUtil.deserializeObject<DTOFilteredDocuments>(json)));
         }
 
         [Fact]

@@ -9,24 +9,18 @@ namespace UtilityCommon {
         public DocumentMetadata() {
             associations = new List<Association>();
         }
-        /// <summary>
-        /// All members are private, so only code inside this class can read or set them.
-        /// </summary>
-        private string guidDocument { get; set; }
-        private string uuid { get; set; }
-        private string status { get; set; }
+        public string guidDocument { get; set; }
+        public string uuid { get; set; }
+        public string status { get; set; }
 
-        private List<Association> associations { get; set; }
+        public List<Association> associations { get; set; }
     }
-    /// <summary>
-    /// Has no access modifier, so it is internal to this assembly.
-    /// </summary>
-    class Association {
-        private string guidRel { get; set; }
-        private string guidPer { get; set; }
-        private string appType_exp { get; set; }
-        private string type_exp { get; set; }
-        private string comment_exp { get; set; }
-        private string timestamp_exp { get; set; }
+    public class Association {
+        public string guidRel { get; set; }
+        public string guidPer { get; set; }
+        public string appType_exp { get; set; }
+        public string type_exp { get; set; }
+        public string comment_exp { get; set; }
+        public string timestamp_exp { get; set; }
     }
 }
