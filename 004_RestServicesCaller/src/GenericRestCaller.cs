@@ -33,13 +33,12 @@ namespace RestServicesCaller
         {
             string queryString = "?";
             // Only public instance properties with a non-null value are emitted, each via
-            // ToString(), and names and values are not URL-encoded. Example: new { id = 5, name =
-            // "ab" } yields "?id=5&name=ab"; an object whose properties are all null yields just
-            // "?".
+            // ToString(), and values are URL-encoded. Example: new { id = 5, name = "a b" } yields
+            // "?id=5&name=a%20b"; an object whose properties are all null yields just "?".
             var values =
                 from p in obj.GetType().GetProperties()
                 where p.GetValue(obj, null) != null
-                select p.Name + "=" + p.GetValue(obj, null).ToString();
+                select p.Name + "=" + Uri.EscapeDataString(p.GetValue(obj, null).ToString());
             return queryString += String.Join("&", values.ToArray());
         }
 
