@@ -181,8 +181,8 @@ namespace DBManager
 
                 // Initial Catalog points at the target database, so sp_spaceused reports on it.
                 // Its second result set holds the "data" column, such as "1234 KB".
-                DataSet dt = _executer.executeStoreProMulti("sp_spaceused", getDBConectionString(dbName));
-                DataTable dtResult = dt.Tables[1];
+                DataSet ds = _executer.executeStoreProMulti("sp_spaceused", getDBConectionString(dbName));
+                DataTable dtResult = ds.Tables[1];
                 string value = "0.0";
                 if (dtResult.Rows.Count > 0)
                 {
@@ -221,7 +221,7 @@ namespace DBManager
                     Logger.LogError(MethodBase.GetCurrentMethod().Name, "Ocurrio un error al momento de leer el archivo sql", null);
                 }
 
-                DataTable dt = await _executer.execQueryTextWithResultAsync(query, this._connStr);
+                await _executer.execQueryTextWithResultAsync(query, this._connStr);
 
             }
             catch (Exception ex)

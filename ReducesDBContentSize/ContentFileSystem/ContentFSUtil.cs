@@ -208,7 +208,7 @@ namespace ReducesDBContentSize.ContentFileSystem
             {
                 try
                 {
-                    return new FileStream(result.ToString(), FileMode.Open, FileAccess.Read);
+                    return new FileStream(result, FileMode.Open, FileAccess.Read);
                 }
                 catch (Exception)
                 {

@@ -78,7 +78,7 @@ namespace UtilityCommon.Util
             selector.Metadata = detalle;
             // Serialized with default settings, so the result is a single object with GuidDocument
             // first and every other field nested under Metadata, all as strings.
-            return (string)JsonUtil.serializeObject(selector);
+            return JsonUtil.serializeObject(selector);
         }
     }
 }
